@@ -68,20 +68,20 @@ namespace DesktopSecurity
         private static string EncryptKey => Environment.GetEnvironmentVariable("EDR_ENCRYPT_KEY") ?? "YOUR_ENCRYPT_KEY";
 
         private static readonly string BaseDirectory = @"C:\ProgramData\SolrolinDesktopSecurity\";
-        private static readonly string UserWhitelistPath = Path.Combine(BaseDirectory, "user_whitelist.txt");
-        private static readonly string LogPath = Path.Combine(BaseDirectory, "log.txt");
+        internal static readonly string UserWhitelistPath = Path.Combine(BaseDirectory, "user_whitelist.txt");
+        internal static readonly string LogPath = Path.Combine(BaseDirectory, "log.txt");
         private static readonly string LicenseFilePath = Path.Combine(BaseDirectory, "license.lic");
         private static readonly string ModeFilePath = Path.Combine(BaseDirectory, "mode.dat");
-        private static readonly string HoneypotPath = @"C:\$sys_backup_meta";
+        internal static readonly string HoneypotPath = @"C:\$sys_backup_meta";
         private static readonly object LogLock = new object();
-        private static readonly object WhitelistLock = new object();
+        internal static readonly object WhitelistLock = new object();
         private static FileSystemWatcher? _whitelistWatcher;
         private static Timer? _debounceTimer;
 
         /// <summary>
         /// Replaced only under WhitelistLock. Every reader takes the same lock.
         /// </summary>
-        private static HashSet<string> CachedWhitelist = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        internal static HashSet<string> CachedWhitelist = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // Anti-loop honeypot debounce state
         private static long _lastHoneypotTick = 0;
@@ -137,7 +137,7 @@ namespace DesktopSecurity
         /// Each alternative allows up to 60 arbitrary characters (30 before "cl") between keywords,
         /// so flags may appear anywhere within that span of the command line.
         /// </summary>
-        private static readonly Regex RansomwareCommandRegex = new Regex(
+        internal static readonly Regex RansomwareCommandRegex = new Regex(
             @"(vssadmin[\s\S]{0,60}delete[\s\S]{0,60}shadows)|(bcdedit[\s\S]{0,60}\/set[\s\S]{0,60}bootstatuspolicy)|(wevtutil[\s\S]{0,30}cl[\s\S]{0,60})|(wbadmin[\s\S]{0,60}delete[\s\S]{0,60}(catalog|systemstatebackup))|(cipher[\s\S]{0,60}\/w:)|(sdelete[\s\S]{0,60}-p)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
@@ -315,7 +315,7 @@ namespace DesktopSecurity
             catch (Exception ex) { LogEvent($"Event handler error: {ex.Message}"); }
         }
 
-        private static bool DetectLolBinAbuse(string name, string cmd)
+        internal static bool DetectLolBinAbuse(string name, string cmd)
         {
             if (string.IsNullOrEmpty(cmd)) return false;
             string lower = cmd.ToLower();
@@ -332,7 +332,7 @@ namespace DesktopSecurity
             }
         }
 
-        private static bool IsInjectionSuspect(string path)
+        internal static bool IsInjectionSuspect(string path)
         {
             if (string.IsNullOrEmpty(path)) return false;
             string lower = path.ToLower();
@@ -345,7 +345,7 @@ namespace DesktopSecurity
             return hostileWindowsDir || randomName;
         }
 
-        private static bool HasSuspiciousExtension(string path)
+        internal static bool HasSuspiciousExtension(string path)
         {
             if (string.IsNullOrEmpty(path)) return false;
             string fileName = Path.GetFileName(path).ToLower();
@@ -381,7 +381,7 @@ namespace DesktopSecurity
             catch (Exception ex) { LogEvent("Ransomware watcher error: " + ex.Message); }
         }
 
-        private static void OnFileRenamed(object sender, RenamedEventArgs e)
+        internal static void OnFileRenamed(object sender, RenamedEventArgs e)
         {
             try
             {
@@ -395,7 +395,7 @@ namespace DesktopSecurity
             catch { }
         }
 
-        private static void OnFileChanged(object sender, FileSystemEventArgs e)
+        internal static void OnFileChanged(object sender, FileSystemEventArgs e)
         {
             try
             {
@@ -456,7 +456,7 @@ namespace DesktopSecurity
         // Escapes backslashes and quotes for WQL string literals.
         private static string EscapeWql(string s) => s.Replace("\\", "\\\\").Replace("'", "\\'");
 
-        private static void SetupHoneypotTrap()
+        internal static void SetupHoneypotTrap()
         {
             try
             {
@@ -474,7 +474,7 @@ namespace DesktopSecurity
             catch (Exception ex) { LogEvent("Honeypot setup error: " + ex.Message); }
         }
 
-        private static void StartHoneypotMonitor()
+        internal static void StartHoneypotMonitor()
         {
             try
             {
@@ -770,7 +770,7 @@ namespace DesktopSecurity
             catch { return null; }
         }
 
-        private static void InitializeSecureEnvironment()
+        internal static void InitializeSecureEnvironment()
         {
             try
             {
@@ -815,7 +815,7 @@ namespace DesktopSecurity
 
         private static void SafeDelete(string path) { try { if (File.Exists(path)) File.Delete(path); } catch { } }
 
-        private static void LoadWhitelistCache()
+        internal static void LoadWhitelistCache()
         {
             try
             {
@@ -828,7 +828,7 @@ namespace DesktopSecurity
             catch (Exception ex) { LogEvent("Whitelist error: " + ex.Message); }
         }
 
-        private static void SetupWhitelistWatcher()
+        internal static void SetupWhitelistWatcher()
         {
             _whitelistWatcher = new FileSystemWatcher(BaseDirectory, "user_whitelist.txt")
             {
@@ -934,7 +934,7 @@ namespace DesktopSecurity
             return "unknown";
         }
 
-        private static void KillProcess(int pid, string name, string reason)
+        internal static void KillProcess(int pid, string name, string reason)
         {
             try
             {
