@@ -644,7 +644,7 @@ namespace DesktopSecurity
             return "UNKNOWN";
         }
 
-        private static bool CheckLicenseAndTrial()
+        internal static bool CheckLicenseAndTrial()
         {
             string hwid = GetHardwareId();
             while (true)
@@ -703,7 +703,7 @@ namespace DesktopSecurity
             return false;
         }
 
-        private static bool ValidateLicenseOnline(string key, string hwid)
+        internal static bool ValidateLicenseOnline(string key, string hwid)
         {
             try
             {
@@ -751,7 +751,7 @@ namespace DesktopSecurity
             catch { return false; }
         }
 
-        private static string? DecryptPhpResponse(string cipherText, string password)
+        internal static string? DecryptPhpResponse(string cipherText, string password)
         {
             try
             {

@@ -14,7 +14,7 @@ namespace DesktopSecurity
     /// </summary>
     public static class VirusTotalChecker
     {
-        private const string VtApiUrl = "https://www.virustotal.com/api/v3/files/";
+        private static string VtApiUrl => Environment.GetEnvironmentVariable("EDR_VT_API_URL") ?? "https://www.virustotal.com/api/v3/files/";
         /// <summary>
         /// Minimum number of malicious plus suspicious flags for a Malicious verdict. Fewer give
         /// Clean.
