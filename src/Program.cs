@@ -70,8 +70,8 @@ namespace DesktopSecurity
         private static readonly string BaseDirectory = @"C:\ProgramData\SolrolinDesktopSecurity\";
         internal static readonly string UserWhitelistPath = Path.Combine(BaseDirectory, "user_whitelist.txt");
         internal static readonly string LogPath = Path.Combine(BaseDirectory, "log.txt");
-        private static readonly string LicenseFilePath = Path.Combine(BaseDirectory, "license.lic");
-        private static readonly string ModeFilePath = Path.Combine(BaseDirectory, "mode.dat");
+        internal static readonly string LicenseFilePath = Path.Combine(BaseDirectory, "license.lic");
+        internal static readonly string ModeFilePath = Path.Combine(BaseDirectory, "mode.dat");
         internal static readonly string HoneypotPath = @"C:\$sys_backup_meta";
         private static readonly object LogLock = new object();
         internal static readonly object WhitelistLock = new object();
@@ -647,6 +647,9 @@ namespace DesktopSecurity
         internal static bool CheckLicenseAndTrial()
         {
             string hwid = GetHardwareId();
+            // The menu below writes the key and the mode file into the data folder, which on a
+            // first run does not exist yet.
+            if (!Directory.Exists(BaseDirectory)) Directory.CreateDirectory(BaseDirectory);
             while (true)
             {
                 if (string.IsNullOrEmpty(PhpUrl) || string.IsNullOrEmpty(SecretToken) || string.IsNullOrEmpty(EncryptKey))

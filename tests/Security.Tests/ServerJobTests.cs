@@ -15,14 +15,7 @@ namespace Security.Tests
             using var server = new StubServer("token");
             Environment.SetEnvironmentVariable("EDR_PHP_URL", server.Url + "validade.php");
             Environment.SetEnvironmentVariable("EDR_SECRET_TOKEN", "token");
-            var output = new StringWriter();
-            var console = Console.Out;
-            Console.SetOut(output);
-            Console.SetIn(new StringReader("2\n3\n"));
-
-            try { Assert.False(Program.CheckLicenseAndTrial()); }
-            finally { Console.SetOut(console); }
-            Assert.Contains("Trial denied or expired.", output.ToString());
+            Assert.Contains("Trial denied or expired.", RefusedAtTheMenu("2\n3\n"));
             Assert.Contains("POST action=start_trial key= -> TRIAL_EXPIRED", server.Lines(1));
 
             Assert.False(Program.ValidateLicenseOnline("KEY-1", "UNKNOWN"));
@@ -32,6 +25,33 @@ namespace Security.Tests
 
             Assert.Null(Program.DecryptPhpResponse("not base64!", "key"));
             Assert.Null(Program.DecryptPhpResponse(Convert.ToBase64String(new byte[15]), "key"));
+        }
+
+        [Fact]
+        public void LicenceKeyOnAFirstRun_IsSentAndRefused()
+        {
+            using var server = new StubServer("token");
+            Environment.SetEnvironmentVariable("EDR_PHP_URL", server.Url + "validade.php");
+            Environment.SetEnvironmentVariable("EDR_SECRET_TOKEN", "token");
+
+            string output = RefusedAtTheMenu("1\nKEY-1\n3\n");
+
+            Assert.Contains("POST action=check_license key=KEY-1 -> LICENSE_INVALID", server.Lines(1));
+            Assert.False(File.Exists(Program.LicenseFilePath));
+            Assert.False(File.Exists(Program.ModeFilePath));
+            Assert.Equal(2, output.Split("Choice (1-3): ").Length - 1);
+        }
+
+        /// <summary>Answers the licence menu with <paramref name="input"/>; the check must refuse.</summary>
+        private static string RefusedAtTheMenu(string input)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            Console.SetIn(new StringReader(input));
+            try { Assert.False(Program.CheckLicenseAndTrial()); }
+            finally { Console.SetOut(console); }
+            return output.ToString();
         }
 
         [Fact]
