@@ -96,13 +96,7 @@ namespace Security.Tests
 
             Program.SetupWhitelistWatcher();
             File.WriteAllText(Program.UserWhitelistPath, "bar\n");
-            var until = DateTime.Now.AddSeconds(10);
-            while (true)
-            {
-                lock (Program.WhitelistLock) if (Program.CachedWhitelist.SetEquals(new[] { "bar" })) break;
-                Assert.True(DateTime.Now < until, "the rewritten whitelist was not reloaded");
-                Thread.Sleep(50);
-            }
+            WaitUntil(() => { lock (Program.WhitelistLock) return Program.CachedWhitelist.SetEquals(new[] { "bar" }); }, 10, "the rewritten whitelist was not reloaded");
         }
 
         [Fact]

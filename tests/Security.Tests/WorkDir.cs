@@ -29,13 +29,18 @@ namespace Security.Tests
         /// <summary>LogEvent writes on the thread pool, so the line is waited for.</summary>
         protected static string WaitForLog(string text)
         {
-            var until = DateTime.Now.AddSeconds(15);
-            while (true)
+            string log = "";
+            WaitUntil(() => { try { log = File.ReadAllText(Program.LogPath); } catch (IOException) { } return log.Contains(text); }, 15, $"log never held \"{text}\"");
+            return log;
+        }
+
+        /// <summary>Fails when <paramref name="done"/> does not hold within <paramref name="seconds"/>.</summary>
+        protected static void WaitUntil(Func<bool> done, int seconds, string failure)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!done())
             {
-                string log = "";
-                try { log = File.ReadAllText(Program.LogPath); } catch (IOException) { }
-                if (log.Contains(text)) return log;
-                Assert.True(DateTime.Now < until, $"log never held \"{text}\":\n{log}");
+                Assert.True(DateTime.Now < until, failure);
                 Thread.Sleep(50);
             }
         }
