@@ -76,6 +76,9 @@ namespace DesktopSecurity
         private static readonly object LogLock = new object();
         internal static readonly object WhitelistLock = new object();
         private static FileSystemWatcher? _whitelistWatcher;
+        // Held here so the decoy and drive watchers are not collected while their threads block.
+        private static FileSystemWatcher? _honeypotWatcher;
+        private static readonly List<FileSystemWatcher> _driveWatchers = new List<FileSystemWatcher>();
         private static Timer? _debounceTimer;
 
         /// <summary>
@@ -375,6 +378,7 @@ namespace DesktopSecurity
                     };
                     watcher.Renamed += OnFileRenamed;
                     watcher.Changed += OnFileChanged;
+                    _driveWatchers.Add(watcher);
                 }
                 new System.Threading.AutoResetEvent(false).WaitOne();
             }
@@ -487,6 +491,7 @@ namespace DesktopSecurity
                 watcher.Changed += (s, e) => OnHoneypotTripped(e.FullPath);
                 watcher.Renamed += (s, e) => OnHoneypotTripped(e.FullPath);
                 watcher.Deleted += (s, e) => OnHoneypotTripped(e.FullPath);
+                _honeypotWatcher = watcher;
                 new System.Threading.AutoResetEvent(false).WaitOne();
             }
             catch (Exception ex) { LogEvent("Honeypot monitor error: " + ex.Message); }

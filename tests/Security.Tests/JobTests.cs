@@ -58,6 +58,8 @@ namespace Security.Tests
             new Thread(Program.StartHoneypotMonitor) { IsBackground = true }.Start();
             using var attacker = StartFromHostilePath();
             Thread.Sleep(1000);
+            // The watcher must outlive a collection while the monitor thread blocks.
+            GC.Collect();
 
             File.AppendAllText(Path.Combine(Program.HoneypotPath, "payroll_master_2026.xlsx"), "changed");
 
