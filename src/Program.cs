@@ -88,6 +88,8 @@ namespace DesktopSecurity
 
         // Anti-loop honeypot debounce state
         private static long _lastHoneypotTick = 0;
+        // The 5000 ms tick window that FileChangeCounts counts.
+        private static long _fileChangeWindow = 0;
         /// <summary>
         /// Only key 0 is ever used, so this dictionary acts as one shared counter that event
         /// threads can update without a lock.
@@ -406,11 +408,10 @@ namespace DesktopSecurity
                 string ext = Path.GetExtension(e.FullPath).ToLower();
                 if (!(new[] { ".doc", ".docx", ".xls", ".xlsx", ".ppt", ".pptx", ".pdf", ".jpg", ".png", ".bmp", ".zip", ".7z", ".mdb" }).Contains(ext)) return;
 
-                // The count resets only when a matching change event happens to land in the first
-                // 100 ms of each 5000 ms tick window. Otherwise the count keeps growing across
-                // windows, so the threshold of more than 80 counts total matching changes since
-                // the last reset, not a rate.
-                if (Environment.TickCount64 % 5000 < 100) FileChangeCounts.Clear();
+                // The count resets with the first matching change of each 5000 ms tick window, so
+                // the threshold of more than 80 is a rate of changes per window.
+                long window = Environment.TickCount64 / 5000;
+                if (Interlocked.Exchange(ref _fileChangeWindow, window) != window) FileChangeCounts.Clear();
                 FileChangeCounts.AddOrUpdate(0, 1, (k, v) => v + 1);
                 if (FileChangeCounts.TryGetValue(0, out int cur) && cur > 80)
                 {

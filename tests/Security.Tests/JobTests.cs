@@ -74,8 +74,16 @@ namespace Security.Tests
             Program.InitializeSecureEnvironment();
             using var attacker = StartFromHostilePath();
             string dir = Environment.CurrentDirectory;
-            // The count clears when an event lands in the first 100 ms of a 5 s tick window.
+            // Eighty changes in one 5 s tick window and one more in the next are no mass change.
             while (Environment.TickCount64 % 5000 is < 200 or > 4000) Thread.Sleep(10);
+            for (int i = 0; i < 80; i++)
+                Program.OnFileChanged(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, dir, $"save{i}.docx"));
+            long window = Environment.TickCount64 / 5000;
+            while (Environment.TickCount64 / 5000 == window || Environment.TickCount64 % 5000 is < 200 or > 4000) Thread.Sleep(10);
+            Program.OnFileChanged(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, dir, "save80.docx"));
+            Assert.False(attacker.WaitForExit(1000));
+
+            while (Environment.TickCount64 % 5000 > 4000) Thread.Sleep(10);
             for (int i = 0; i < 81; i++)
                 Program.OnFileChanged(this, new FileSystemEventArgs(WatcherChangeTypes.Changed, dir, $"doc{i}.docx"));
 
