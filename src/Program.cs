@@ -345,8 +345,9 @@ namespace DesktopSecurity
             string fileName = Path.GetFileNameWithoutExtension(lower).ToLower();
             // A name of 1 to 6 characters with no a, e, i, o or u counts as random, for example
             // "xqzt" in "xqzt.exe". "cmd" also matches, which is why the caller only applies this
-            // to files not signed by Microsoft.
-            bool randomName = fileName.Length <= 6 && fileName.Length > 0 && !fileName.Any(c => "aeiou".Contains(c));
+            // to files not signed by Microsoft. Short real names such as "vlc" match too, so files
+            // under Program Files, where installed programs live, are not counted.
+            bool randomName = fileName.Length <= 6 && fileName.Length > 0 && !fileName.Any(c => "aeiou".Contains(c)) && !lower.Contains("\\program files");
             return hostileWindowsDir || randomName;
         }
 

@@ -33,6 +33,8 @@ namespace Security.Tests
             Assert.True(Program.IsInjectionSuspect("/opt/app/xqzt.exe"));
             Assert.True(Program.IsInjectionSuspect(@"c:\windows\fonts\fontupdate.exe"));
             Assert.False(Program.IsInjectionSuspect("/opt/app/notepad.exe"));
+            // The last separator is '/', which Windows reads too, so Linux finds the name "vlc".
+            Assert.False(Program.IsInjectionSuspect(@"c:\program files\videolan\vlc/vlc.exe"));
 
             using var victim = Process.Start("sleep", "60");
             Program.KillProcess(victim.Id, "sleep", "test kill");
