@@ -896,6 +896,10 @@ namespace DesktopSecurity
             {
                 string? myPath = Environment.ProcessPath;
                 if (string.IsNullOrEmpty(myPath)) return;
+                // A service that the watchdog started again finds it running under the same name,
+                // and starts no second watchdog.
+                string myName = Process.GetCurrentProcess().ProcessName;
+                if (Process.GetProcesses().Any(p => p.ProcessName == myName && p.Id != Process.GetCurrentProcess().Id)) return;
                 Process.Start(new ProcessStartInfo(myPath, "-watchdog") { CreateNoWindow = true, UseShellExecute = false });
             }
             catch (Exception ex) { LogEvent("Watchdog start error: " + ex.Message); }
