@@ -624,10 +624,11 @@ namespace DesktopSecurity
                 {
                     chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                     if (!chain.Build(cert)) return false;
-                    // Passes only if some element of a successfully built chain has the Microsoft
-                    // organisation in its subject and verifies on its own. Revocation is not
-                    // checked here.
-                    return chain.ChainElements.Cast<X509ChainElement>().Any(el =>
+                    // Passes only if the signer itself and some element of a successfully built
+                    // chain have the Microsoft organisation in their subject, and that element
+                    // verifies on its own. A Microsoft-run issuing CA alone does not pass another
+                    // publisher. Revocation is not checked here.
+                    return cert.Subject.ToUpper().Contains("O=MICROSOFT CORPORATION") && chain.ChainElements.Cast<X509ChainElement>().Any(el =>
                         el.Certificate.Subject.ToUpper().Contains("O=MICROSOFT CORPORATION") && el.Certificate.Verify());
                 }
             }
