@@ -586,8 +586,8 @@ namespace DesktopSecurity
         private static bool IsMicrosoftSigned(string filePath)
         {
             if (!File.Exists(filePath)) return false;
-            // All three unmanaged buffers are freed in finally, whether or not verification
-            // succeeds.
+            // All three unmanaged buffers, and the path string marshalled into the first, are freed
+            // in finally, whether or not verification succeeds.
             IntPtr pFileInfoPtr = IntPtr.Zero, pWVTDataPtr = IntPtr.Zero, pCloseDataPtr = IntPtr.Zero;
             try
             {
@@ -633,7 +633,7 @@ namespace DesktopSecurity
                 }
             }
             catch { return false; }
-            finally { if (pFileInfoPtr != IntPtr.Zero) Marshal.FreeHGlobal(pFileInfoPtr); if (pWVTDataPtr != IntPtr.Zero) Marshal.FreeHGlobal(pWVTDataPtr); if (pCloseDataPtr != IntPtr.Zero) Marshal.FreeHGlobal(pCloseDataPtr); }
+            finally { if (pFileInfoPtr != IntPtr.Zero) { Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pFileInfoPtr); Marshal.FreeHGlobal(pFileInfoPtr); } if (pWVTDataPtr != IntPtr.Zero) Marshal.FreeHGlobal(pWVTDataPtr); if (pCloseDataPtr != IntPtr.Zero) Marshal.FreeHGlobal(pCloseDataPtr); }
         }
 
         /// <summary>
