@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -216,7 +215,7 @@ namespace DesktopSecurity
                 // Blocks this thread forever so the event watcher stays alive. The other worker
                 // threads are background threads and do not keep the process running by
                 // themselves.
-                new System.Threading.AutoResetEvent(false).WaitOne();
+                new AutoResetEvent(false).WaitOne();
             }
             catch (Exception ex) { LogEvent("Monitor error: " + ex.Message); }
         }
@@ -312,7 +311,7 @@ namespace DesktopSecurity
                     // Strips quote, caret and backtick characters so that split words such as
                     // v^ssadmin or "vss"admin still match the pattern.
                     string clCleaned = cmdLine.Replace("\"", "").Replace("'", "").Replace("^", "").Replace("`", "");
-                    if (RansomwareCommandRegex.IsMatch(clCleaned)) { KillProcess(pid, name, $"[L8-RANSOM] Shadow-copy/backup deletion command!"); return; }
+                    if (RansomwareCommandRegex.IsMatch(clCleaned)) { KillProcess(pid, name, "[L8-RANSOM] Shadow-copy/backup deletion command!"); return; }
                 }
 
                 if (HasSuspiciousExtension(path)) { KillProcess(pid, name, $"[L9-FAKEEXT] Double/fake extension: {path}"); }
@@ -342,7 +341,7 @@ namespace DesktopSecurity
             if (string.IsNullOrEmpty(path)) return false;
             string lower = path.ToLower();
             bool hostileWindowsDir = lower.Contains("\\windows\\fonts\\") || lower.Contains("\\windows\\debug\\") || lower.Contains("\\appdata\\local\\microsoft\\windows\\");
-            string fileName = Path.GetFileNameWithoutExtension(lower).ToLower();
+            string fileName = Path.GetFileNameWithoutExtension(lower);
             // A name of 1 to 6 characters with no a, e, i, o or u counts as random, for example
             // "xqzt" in "xqzt.exe". "cmd" also matches, which is why the caller only applies this
             // to files not signed by Microsoft. Short real names such as "vlc" match too, so files
@@ -383,7 +382,7 @@ namespace DesktopSecurity
                     watcher.Changed += OnFileChanged;
                     _driveWatchers.Add(watcher);
                 }
-                new System.Threading.AutoResetEvent(false).WaitOne();
+                new AutoResetEvent(false).WaitOne();
             }
             catch (Exception ex) { LogEvent("Ransomware watcher error: " + ex.Message); }
         }
@@ -426,8 +425,7 @@ namespace DesktopSecurity
 
         private static void IsolateRansomwareProcesses()
         {
-            var procs = Process.GetProcesses();
-            foreach (var p in procs)
+            foreach (var p in Process.GetProcesses())
             {
                 try {
                     // Killing is limited to processes whose image is in a hostile path and that
@@ -494,7 +492,7 @@ namespace DesktopSecurity
                 watcher.Renamed += (s, e) => OnHoneypotTripped(e.FullPath);
                 watcher.Deleted += (s, e) => OnHoneypotTripped(e.FullPath);
                 _honeypotWatcher = watcher;
-                new System.Threading.AutoResetEvent(false).WaitOne();
+                new AutoResetEvent(false).WaitOne();
             }
             catch (Exception ex) { LogEvent("Honeypot monitor error: " + ex.Message); }
         }
@@ -513,8 +511,7 @@ namespace DesktopSecurity
 
         private static void IsolateHoneypotAttacker()
         {
-            Process[] all = Process.GetProcesses();
-            foreach (Process p in all)
+            foreach (Process p in Process.GetProcesses())
             {
                 try
                 {
@@ -606,7 +603,7 @@ namespace DesktopSecurity
                 int trustStatus = WinVerifyTrust(IntPtr.Zero, WINTRUST_ACTION, pWVTDataPtr);
 
                 // WTD_STATEACTION_CLOSE (2) releases the verification state.
-                var closeData = (WINTRUST_DATA)Marshal.PtrToStructure(pWVTDataPtr, typeof(WINTRUST_DATA))!;
+                var closeData = Marshal.PtrToStructure<WINTRUST_DATA>(pWVTDataPtr);
                 // The close call must reuse the state handle that the verify call wrote back, so
                 // the struct is read back from unmanaged memory rather than rebuilt. It runs
                 // before the status check so the state is released on both outcomes.
@@ -774,7 +771,7 @@ namespace DesktopSecurity
                 // PBKDF2 with SHA-256, 50000 iterations and a fixed salt gives a 32-byte key, so
                 // the cipher is AES-256-CBC with PKCS7 padding. A wrong key or bad padding throws
                 // and yields null.
-                using (var kd = new Rfc2898DeriveBytes(password, System.Text.Encoding.UTF8.GetBytes("Solrolin"), 50000, HashAlgorithmName.SHA256))
+                using (var kd = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes("Solrolin"), 50000, HashAlgorithmName.SHA256))
                 using (Aes a = Aes.Create()) { a.Key = kd.GetBytes(32); a.IV = iv; a.Mode = CipherMode.CBC; a.Padding = PaddingMode.PKCS7;
                     using (var ms = new MemoryStream(data)) using (var cs = new CryptoStream(ms, a.CreateDecryptor(), CryptoStreamMode.Read)) using (var sr = new StreamReader(cs)) return sr.ReadToEnd(); }
             }
