@@ -533,7 +533,7 @@ namespace DesktopSecurity
         private struct TOKEN_ELEVATION { public uint TokenIsElevated; }
 
         private const uint TOKEN_QUERY = 0x0008;
-        private const uint PROCESS_QUERY_INFO = 0x1000;
+        private const uint PROCESS_QUERY_LIMITED_INFORMATION = 0x1000;
         private const int TokenElevation = 20;
 
         [DllImport("advapi32.dll", SetLastError = true)] private static extern bool OpenProcessToken(IntPtr h, uint access, out IntPtr t);
@@ -545,7 +545,7 @@ namespace DesktopSecurity
         {
             try
             {
-                IntPtr hP = OpenProcess(PROCESS_QUERY_INFO, false, pid);
+                IntPtr hP = OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
                 // Any failure to inspect the token counts as elevated. An unreadable restricted
                 // tool is therefore left running rather than killed.
                 if (hP == IntPtr.Zero) return true;
