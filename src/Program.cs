@@ -896,8 +896,7 @@ namespace DesktopSecurity
                 if (string.IsNullOrEmpty(myPath)) return;
                 // A service that the watchdog started again finds it running under the same name,
                 // and starts no second watchdog.
-                string myName = Process.GetCurrentProcess().ProcessName;
-                if (Process.GetProcesses().Any(p => p.ProcessName == myName && p.Id != Process.GetCurrentProcess().Id)) return;
+                if (FindOtherInstance() != null) return;
                 Process.Start(new ProcessStartInfo(myPath, "-watchdog") { CreateNoWindow = true, UseShellExecute = false });
             }
             catch (Exception ex) { LogEvent("Watchdog start error: " + ex.Message); }
@@ -906,15 +905,21 @@ namespace DesktopSecurity
         private static void RunKernelWatchdog()
         {
             string myPath = Environment.ProcessPath!;
-            string myName = Process.GetCurrentProcess().ProcessName;
             while (true)
             {
                 // Looks for another process with the same name. If none is found it starts one and
                 // waits 5 s. Otherwise it blocks until that process exits and then loops.
-                var running = Process.GetProcesses().FirstOrDefault(p => p.ProcessName == myName && p.Id != Process.GetCurrentProcess().Id);
+                var running = FindOtherInstance();
                 if (running == null) { try { Process.Start(new ProcessStartInfo(myPath) { CreateNoWindow = true, UseShellExecute = false }); } catch { } Thread.Sleep(5000); }
                 else { try { running.WaitForExit(); } catch { Thread.Sleep(2000); } }
             }
+        }
+
+        // Another process of this program: the service for the watchdog, the watchdog for a service.
+        private static Process? FindOtherInstance()
+        {
+            string myName = Process.GetCurrentProcess().ProcessName;
+            return Process.GetProcesses().FirstOrDefault(p => p.ProcessName == myName && p.Id != Process.GetCurrentProcess().Id);
         }
 
         private static void GetProcessInfo(int pid, ref string path, ref string cmdLine)
